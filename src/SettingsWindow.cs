@@ -20,6 +20,7 @@ namespace Mesai
         {
             InitializeComponent();
             _settings = settings;
+            foreach (var day in Enumerable.Range(1, 28)) CbMonthlyResetDay.Items.Add(new ComboBoxItem { Content = day, Tag = day });
             // Fields are filled on Loaded, not in the constructor, so load errors are shown after
             // the window exists.
             Loaded += (s, e) => LoadToUi();
@@ -123,9 +124,9 @@ namespace Mesai
                 // Reset days - ComboBoxes
                 var cbWeekly = FindName("CbWeeklyResetDay") as ComboBox;
                 var cbMonthly = FindName("CbMonthlyResetDay") as ComboBox;
-                // No ComboBoxItem is declared in the XAML, so these loops find nothing and no item
-                // is selected unless items are added elsewhere; a stored day with no matching Tag
-                // also leaves the box unselected.
+                // The weekly items (Tag 1 Pazartesi to 7 Pazar) are declared in the XAML, the monthly
+                // ones (days 1 to 28) are added in the constructor; a stored day with no matching Tag
+                // leaves the box unselected.
                 if (cbWeekly != null)
                 {
                     foreach (var item in cbWeekly.Items.OfType<ComboBoxItem>())
@@ -280,11 +281,12 @@ namespace Mesai
                     // Background thread'de IP çek, UI'ı bloklama
                     _ = System.Threading.Tasks.Task.Run(async () =>
                     {
-                        // This runs off the UI thread and saves the same model object afterward,
-                        // so it can overwrite changes saved between now and when the lookup
-                        // returns.
-                        m.InternetIp = await IpService.GetPublicIpAsync();
-                        _settings.SaveModel(m);
+                        // This runs off the UI thread; the model is read afresh after the lookup
+                        // and only InternetIp is set, so changes saved meanwhile are kept.
+                        var ip = await IpService.GetPublicIpAsync();
+                        var fresh = _settings.GetModel();
+                        fresh.InternetIp = ip;
+                        _settings.SaveModel(fresh);
                     });
                 }
                 

@@ -206,7 +206,7 @@ public static class ReportService
         double x = mx + 5;
         
         g.DrawString("Tarih", fontHeader, XBrushes.Black, x, headerY + 1); x += cw;
-        x += cw;
+        g.DrawString("Giriş", fontHeader, XBrushes.Black, x, headerY + 1); x += cw;
         g.DrawString("Bitiş", fontHeader, XBrushes.Black, x, headerY + 1); x += cw;
         g.DrawString("Mola Başlangıç", fontHeader, XBrushes.Black, x, headerY + 1); x += cw;
         g.DrawString("Mola Bitiş", fontHeader, XBrushes.Black, x, headerY + 1); x += cw;
