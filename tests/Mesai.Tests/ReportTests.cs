@@ -87,7 +87,8 @@ public class ReportTests : TempHomeTest
         Assert.Equal(new DateTime(2026, 3, 2), ReportStats.MonthStart(new DateTime(2026, 3, 2), 2));
 
         m.WorkStart = null;
-        Assert.Equal((0, 0), (ReportStats.Compute(rows, m, _db, Day).LateStarts, ReportStats.Compute(rows, m, _db, Day).EarlyEnds));
+        var unset = ReportStats.Compute(rows, m, _db, Day);
+        Assert.Equal((0, 0), (unset.LateStarts, unset.EarlyEnds));
     }
 
     [Fact]
