@@ -281,12 +281,16 @@ namespace Mesai
                     // Background thread'de IP çek, UI'ı bloklama
                     _ = System.Threading.Tasks.Task.Run(async () =>
                     {
-                        // This runs off the UI thread; the model is read afresh after the lookup
-                        // and only InternetIp is set, so changes saved meanwhile are kept.
+                        // The lookup runs off the UI thread; the model is then read afresh and saved
+                        // on the UI thread, as every other save, and only InternetIp is set, so
+                        // changes saved meanwhile are kept.
                         var ip = await IpService.GetPublicIpAsync();
-                        var fresh = _settings.GetModel();
-                        fresh.InternetIp = ip;
-                        _settings.SaveModel(fresh);
+                        Dispatcher.Invoke(() =>
+                        {
+                            var fresh = _settings.GetModel();
+                            fresh.InternetIp = ip;
+                            _settings.SaveModel(fresh);
+                        });
                     });
                 }
                 

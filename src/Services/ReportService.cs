@@ -66,7 +66,7 @@ public static class ReportService
     public static List<ReportRow> GetRows(DateTime from, DateTime to, DbService db)
     {
         var list = new List<ReportRow>();
-        var cmd = db.Connection.CreateCommand();
+        using var cmd = db.Connection.CreateCommand();
         cmd.CommandText = "SELECT DayKey, StartLocal, EndLocal, Notes, Id FROM WorkSessions WHERE DayKey BETWEEN $f AND $t ORDER BY DayKey";
         // DayKey is compared as text, so both bounds must use the same yyyy-MM-dd format as the
         // stored keys.
@@ -84,7 +84,7 @@ public static class ReportService
             TimeSpan breakTotal = TimeSpan.Zero;
             var breakTimes = new List<(string Start, string End)>();
 
-            var bCmd = db.Connection.CreateCommand();
+            using var bCmd = db.Connection.CreateCommand();
             bCmd.CommandText = "SELECT BreakStartLocal, BreakEndLocal FROM BreakSessions WHERE WorkSessionId=$w ORDER BY BreakStartLocal";
             bCmd.Parameters.AddWithValue("$w", workId);
             // This second reader runs while the session reader is still open. It is disposed at

@@ -57,6 +57,9 @@ public class ReportTests : TempHomeTest
     {
         var file = ReportService.ExportPdf(Day, Day, _db);
         Assert.StartsWith("%PDF", File.ReadAllText(file));
+        // Title, period, eight column heads, the day's eight cells and four totals: one text each.
+        var page = PdfSharpCore.Pdf.IO.PdfReader.Open(file).Pages[0];
+        Assert.Equal(22, PdfSharpCore.Pdf.Content.ContentReader.ReadContent(page).OfType<PdfSharpCore.Pdf.Content.Objects.COperator>().Count(o => o.Name == "Tj"));
         Assert.Equal("ExportPdf", Query(_db, "SELECT Event FROM AuditLog"));
     }
 
