@@ -16,7 +16,7 @@ namespace Mesai
         // Backup for original cell innerHTML values so we can restore after printing
         private readonly System.Collections.Generic.Dictionary<string, string> _domBackup = new System.Collections.Generic.Dictionary<string, string>();
 
-        public ReportPreviewWindow(string htmlPath,string b)
+        public ReportPreviewWindow(string htmlPath, string title)
         {
             InitializeComponent();
             _htmlPath = htmlPath;
