@@ -14,7 +14,7 @@ namespace Mesai
     {
         private readonly string _htmlPath;
         // Backup for original cell innerHTML values so we can restore after printing
-        private readonly System.Collections.Generic.Dictionary<string, string> _domBackup = new System.Collections.Generic.Dictionary<string, string>();
+        private readonly Dictionary<string, string> _domBackup = new Dictionary<string, string>();
 
         public ReportPreviewWindow(string htmlPath, string title)
         {
@@ -92,8 +92,8 @@ namespace Mesai
             if (string.IsNullOrWhiteSpace(text)) return false;
             var t = text.Trim();
             // "hh" needs two digits, so "8:30" fails here and falls through to the general parses.
-            if (TimeSpan.TryParseExact(t, "hh\\:mm", System.Globalization.CultureInfo.InvariantCulture, out ts)) return true;
-            if (TimeSpan.TryParseExact(t, "hh\\:mm\\:ss", System.Globalization.CultureInfo.InvariantCulture, out ts)) return true;
+            if (TimeSpan.TryParseExact(t, "hh\\:mm", CultureInfo.InvariantCulture, out ts)) return true;
+            if (TimeSpan.TryParseExact(t, "hh\\:mm\\:ss", CultureInfo.InvariantCulture, out ts)) return true;
             // This and the DateTime parse use the current culture, unlike the exact formats above.
             if (TimeSpan.TryParse(t, out ts)) return true;
             // Last resort: try DateTime.Parse and extract time part
@@ -131,20 +131,20 @@ namespace Mesai
                     if (row == null) continue;
                     dynamic? cells = row.cells;
                     if (cells == null) continue;
-                    dynamic? c2 = null, c3 = null;
-                    try { c2 = cells.item(1); } catch { }
-                    try { c3 = cells.item(2); } catch { }
+                    dynamic? startCell = null, endCell = null;
+                    try { startCell = cells.item(1); } catch { }
+                    try { endCell = cells.item(2); } catch { }
 
                     // Rows with fewer than three cells have no start/end pair and are skipped.
-                    if (c2 == null || c3 == null) continue;
+                    if (startCell == null || endCell == null) continue;
 
                     string leftTag = string.Empty;
-                    try { leftTag = (cells.item(0) as dynamic)?.tagName?.ToString() ?? ""; } catch { }
+                    try { leftTag = cells.item(0)?.tagName?.ToString() ?? ""; } catch { }
                     // Header rows are recognised by a TH first cell and left unmarked.
                     if (!string.IsNullOrEmpty(leftTag) && leftTag.Equals("TH", StringComparison.OrdinalIgnoreCase)) continue;
 
-                    string startText = ((dynamic)c2)?.innerText?.ToString().Trim() ?? "";
-                    string endText = ((dynamic)c3)?.innerText?.ToString().Trim() ?? "";
+                    string startText = startCell?.innerText?.ToString().Trim() ?? "";
+                    string endText = endCell?.innerText?.ToString().Trim() ?? "";
 
                     bool startOk = TryParseTime(startText, out TimeSpan tStart);
                     bool endOk = TryParseTime(endText, out TimeSpan tEnd);
@@ -165,23 +165,23 @@ namespace Mesai
                             // The marker attribute stops a second print click before the restore
                             // from prefixing "X-" twice and from overwriting the backup with
                             // already-marked HTML.
-                            var m = c2.getAttribute("data-km-xprefix");
+                            var m = startCell.getAttribute("data-km-xprefix");
                             if (m == null || m.ToString() != "1")
                             {
                                 // The key is "row_cellIndex". RestoreDomFromBackup splits it on
                                 // '_' and uses the second number as the cell index, so it must
                                 // stay 1 here and 2 for the end cell.
                                 string key = $"{r}_1";
-                                string original = c2.innerHTML ?? string.Empty;
+                                string original = startCell.innerHTML ?? string.Empty;
                                 // The indexer replaces any earlier backup for the same cell, so
                                 // each cell keeps one original.
                                 _domBackup[key] = original;
 
                                 // The text is encoded because it goes back in through innerHTML.
                                 // Markup characters in the cell then stay literal.
-                                string orig = WebUtility.HtmlEncode(startText);
-                                c2.innerHTML = "<b>X-" + orig + "</b>";
-                                c2.setAttribute("data-km-xprefix", "1");
+                                string encoded = WebUtility.HtmlEncode(startText);
+                                startCell.innerHTML = "<b>X-" + encoded + "</b>";
+                                startCell.setAttribute("data-km-xprefix", "1");
                             }
                         }
                         catch (Exception ex) { Logger.LogException(ex, "ModifyDomForPrint_StartChange"); }
@@ -191,17 +191,17 @@ namespace Mesai
                     {
                         try
                         {
-                            var m2 = c3.getAttribute("data-km-xprefix");
+                            var m2 = endCell.getAttribute("data-km-xprefix");
                             if (m2 == null || m2.ToString() != "1")
                             {
-                                // The cell index 2 in the key must match the cell read as c3.
+                                // The cell index 2 in the key must match the cell read as endCell.
                                 string key = $"{r}_2";
-                                string original = c3.innerHTML ?? string.Empty;
+                                string original = endCell.innerHTML ?? string.Empty;
                                 _domBackup[key] = original;
 
-                                string orig = WebUtility.HtmlEncode(endText);
-                                c3.innerHTML = "<b>X-" + orig + "</b>";
-                                c3.setAttribute("data-km-xprefix", "1");
+                                string encoded = WebUtility.HtmlEncode(endText);
+                                endCell.innerHTML = "<b>X-" + encoded + "</b>";
+                                endCell.setAttribute("data-km-xprefix", "1");
                             }
                         }
                         catch (Exception ex) { Logger.LogException(ex, "ModifyDomForPrint_EndChange"); }
@@ -233,7 +233,7 @@ namespace Mesai
                 if (rows == null) return;
 
                 // snapshot and iterate
-                var items = new System.Collections.Generic.Dictionary<string, string>(_domBackup);
+                var items = new Dictionary<string, string>(_domBackup);
                 foreach (var kv in items)
                 {
                     try
