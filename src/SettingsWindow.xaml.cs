@@ -234,8 +234,6 @@ namespace Mesai
                     MessageBox.Show("Yedek sakla günü 1-365 arasında olmalıdır!", "Doğrulama Hatası");
                     return;
                 }
-                // Always stored as 2000 ms; the window has no input for it.
-                var doubleClickMs = 2000;
                 
                 var m = _settings.GetModel();
                 m.DbPath = TbDbPath.Text;
@@ -255,7 +253,8 @@ namespace Mesai
                 if (cbShowHistory != null) m.ShowSessionHistory = cbShowHistory.IsChecked ?? false;
                 
                 m.BackupKeepDays = keepDays;
-                m.DoubleClickProtectionMs = doubleClickMs;
+                // Always stored as 2000 ms; the window has no input for it.
+                m.DoubleClickProtectionMs = 2000;
                 m.UserName = TbUserName.Text.Trim();
                 m.TelegramChatId1 = TbTelegramChatId1.Text.Trim();
                 m.TelegramChatId2 = TbTelegramChatId2.Text.Trim();
@@ -297,7 +296,7 @@ namespace Mesai
                 // Saved right away without waiting for the IP lookup, so the window closes even
                 // when the lookup is slow or fails.
                 _settings.SaveModel(m);
-                Services.Logger.Log($"Settings saved: KioskMode={m.KioskMode}, ReadOnly={m.ReadOnlyMode}, PasswordSet={!string.IsNullOrEmpty(m.SettingsPassword)}, User={m.UserName}");
+                Logger.Log($"Settings saved: KioskMode={m.KioskMode}, ReadOnly={m.ReadOnlyMode}, PasswordSet={!string.IsNullOrEmpty(m.SettingsPassword)}, User={m.UserName}");
 
                 Dispatcher.Invoke(() => Close(), System.Windows.Threading.DispatcherPriority.Input);
             }
@@ -384,7 +383,7 @@ namespace Mesai
                 settings.WorkStart = start;
                 settings.WorkEnd = end;
                 _settings.SaveModel(settings);
-                Services.Logger.Log($"Work hours saved: {start} - {end}");
+                Logger.Log($"Work hours saved: {start} - {end}");
                 
                 // Refresh ReportWindow if open
                 foreach (Window w in Application.Current.Windows)
