@@ -103,7 +103,7 @@ public static class ReportService
                         string bEndStr = bEnd.ToString("HH:mm:ss");
                         // Only closed breaks add to breakTotal. An open break is listed but counts
                         // as zero.
-                        breakTotal += (bEnd - bStart);
+                        breakTotal += bEnd - bStart;
                         breakTimes.Add((bStartStr, bEndStr));
                     }
                     else
@@ -172,8 +172,8 @@ public static class ReportService
         var file = Path.Combine(FilePaths.ExportsFolder(), $"MesaiRapor_{from:yyyyMMdd}-{to:yyyyMMdd}.pdf");
         using var d = new PdfDocument();
         var p = d.AddPage();
-        p.Orientation = PdfSharpCore.PageOrientation.Landscape;
-        p.Size = PdfSharpCore.PageSize.A4;
+        p.Orientation = PageOrientation.Landscape;
+        p.Size = PageSize.A4;
         var g = XGraphics.FromPdfPage(p);
         
         var fontTitle = new XFont("Segoe UI", 16, XFontStyle.Bold);
@@ -244,8 +244,8 @@ public static class ReportService
             if (y > p.Height - 40)
             {
                 p = d.AddPage();
-                p.Orientation = PdfSharpCore.PageOrientation.Landscape;
-                p.Size = PdfSharpCore.PageSize.A4;
+                p.Orientation = PageOrientation.Landscape;
+                p.Size = PageSize.A4;
                 g = XGraphics.FromPdfPage(p);
                 y = 20;
             }

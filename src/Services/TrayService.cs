@@ -28,7 +28,7 @@ internal class TrayService : IDisposable
             }
             if (!string.IsNullOrWhiteSpace(exePath))
             {
-                _icon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath!) ?? SystemIcons.Application;
+                _icon.Icon = Icon.ExtractAssociatedIcon(exePath) ?? SystemIcons.Application;
             }
             else
             {
